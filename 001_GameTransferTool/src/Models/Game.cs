@@ -6,10 +6,12 @@ using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Text.Json;
 using System.Threading;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using GameTransferTool.Common;
@@ -538,5 +540,152 @@ public partial class Game : ObservableObject, IDisposable
         // Transfer fills the last 30 percent after compression's 70; for example, 2 of 4 archive
         // files done gives 2 / 4 * 30 + 70 = 85.
         ProgressValue = value / _CompressedFiles.Count * 30 + 70;
+    }
+
+    /// <summary>
+    /// 设置图标
+    /// </summary>
+    /// <param name="path"></param>
+    private void SetImage(string path)
+    {
+        // A game with no icon cached keeps no image.
+        if (!File.Exists(path))
+            return;
+        var image = new BitmapImage();
+        image.BeginInit();
+        // OnLoad reads the file at once, so it is not held open.
+        image.CacheOption = BitmapCacheOption.OnLoad;
+        image.UriSource = new Uri(path);
+        image.EndInit();
+        image.Freeze();
+        Image = image;
+    }
+
+    /// <summary>
+    /// 传输记录
+    /// </summary>
+    private record TransferHistory(List<string> CompressedFiles, List<string> CopiedFiles);
+
+    /// <summary>
+    /// 传输记录文件
+    /// </summary>
+    /// <returns></returns>
+    private string GetHistoryPath()
+    {
+        // One file per device and game. Characters a file name can't hold are dropped from the
+        // serial number.
+        var sn = string.Concat(GetDeviceSN().Split(Path.GetInvalidFileNameChars()));
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GameTransferTool", sn, $"{_App.AppId}.json");
+    }
+    /// <summary>
+    /// 清单文件
+    /// </summary>
+    /// <returns></returns>
+    private string GetManifestFile() => $"{GetManifestPath()}/{_App.AppId}.json";
+
+    /// <summary>
+    /// 是否已完成
+    /// </summary>
+    /// <returns></returns>
+    private bool IsFinished() => _Device.WPD.FileExists(GetManifestFile());
+
+    /// <summary>
+    /// 读取传输记录
+    /// </summary>
+    private void LoadTransferHistory()
+    {
+        _CompressedFiles = new();
+        _CopiedFiles.Clear();
+        var path = GetHistoryPath();
+        if (!File.Exists(path))
+            return;
+        var history = JsonSerializer.Deserialize<TransferHistory>(File.ReadAllText(path))!;
+        _CompressedFiles = history.CompressedFiles;
+        _CopiedFiles.AddRange(history.CopiedFiles);
+    }
+    /// <summary>
+    /// 保存传输记录
+    /// </summary>
+    private void StoreTransferProgress()
+    {
+        var path = GetHistoryPath();
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, JsonSerializer.Serialize(new TransferHistory(_CompressedFiles, _CopiedFiles)));
+    }
+    /// <summary>
+    /// 保存清单
+    /// </summary>
+    private void StoreManifestFile()
+    {
+        // The device's game app finds the game and its archives through this manifest.
+        var manifest = JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            _App.AppId,
+            _App.Name,
+            Files = _CompressedFiles.Select(file => $"{GetGamesPath()}/{Path.GetFileName(file)}"),
+        });
+        _Device.WPD.CreateDirectory(GetManifestPath());
+        using (var stream = new MemoryStream(manifest))
+            _Device.WPD.UploadFile(stream, GetManifestFile());
+        // The game is on the device, so its history and temporary archives go.
+        File.Delete(GetHistoryPath());
+        foreach (var file in _CompressedFiles)
+            File.Delete(file);
+    }
+
+    /// <summary>
+    /// 后台传输
+    /// </summary>
+    /// <param name="sender"></param>
+    /// <param name="e"></param>
+    private void OnWork(object sender, DoWorkEventArgs e)
+    {
+        try
+        {
+            // Archives from an earlier run are used again while all of them are still on disk.
+            if (_CompressedFiles.Count == 0 || !_CompressedFiles.All(File.Exists))
+            {
+                var tempPath = Path.GetTempPath();
+                if (GetDiskFreeSpace(tempPath) < _App.SizeOnDisk)
+                {
+                    ShowMsgBox(App.GetTranslation("String.NoSpace"));
+                    State = GameState.None;
+                    return;
+                }
+                // New archives must all be copied again.
+                _CopiedFiles.Clear();
+                _CompressedFiles = CreateZipArchive(_App.InstallDir, Path.Combine(tempPath, Path.GetFileName(_App.InstallDir) + ".zip"));
+                if (_Worker.CancellationPending)
+                    return;
+                StoreTransferProgress();
+            }
+            _Dispatcher.Invoke(SetCompressedProgress);
+
+            _Device.WPD.CreateDirectory(GetGamesPath());
+            foreach (var file in _CompressedFiles.Except(_CopiedFiles).ToList())
+            {
+                // Waits while paused and stops when cancelled, as OnZipProgress does.
+                while (State == GameState.Paused && !_Worker.CancellationPending)
+                    Thread.Sleep(100);
+                if (_Worker.CancellationPending)
+                    return;
+                // A file that is there but not in the history was cut off by an earlier run.
+                var target = $"{GetGamesPath()}/{Path.GetFileName(file)}";
+                if (_Device.WPD.FileExists(target))
+                    _Device.WPD.DeleteFile(target);
+                using (var stream = File.OpenRead(file))
+                    _Device.WPD.UploadFile(stream, target);
+                _CopiedFiles.Add(file);
+                StoreTransferProgress();
+                _Dispatcher.Invoke(() => SetTransferProgress(_CopiedFiles.Count));
+            }
+            OnFinished();
+        }
+        catch (Exception exception)
+        {
+            // The history keeps what was done, so the game can continue from there.
+            ShowMsgBox(App.GetTranslation("String.TransferError", exception.Message));
+            State = GameState.Paused;
+        }
     }
 }

@@ -20,6 +20,8 @@ namespace GameTransferTool.Views
             // these calls must come after it.
             navigationService.SetNavigationControl(TutorialNavigation);
             snackbarService.SetSnackbarPresenter(SnackbarPresenter);
+            Loaded += (_, _) => ViewModel.InitializeViewModelCommand.Execute(this);
+            ComboBox_Devices.SelectionChanged += (_, e) => ViewModel.SelectedDeviceCommand.Execute(e);
         }
     }
 }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GameHubManager.Helpers;
 using GameHubManager.Models;
 using GameHubManager.Services.Contracts;
 using Microsoft.Extensions.Localization;

@@ -15,6 +15,7 @@ namespace GameHubManager.Views.Pages
             DataContext = this;
 
             InitializeComponent();
+            Loaded += (_, _) => ViewModel.InitializeViewModelCommand.Execute(this);
         }
     }
 }
