@@ -31,6 +31,7 @@ namespace Wpf.Ui.Controls
         {
             SizeToContent = SizeToContent.WidthAndHeight;
             MaxWidth = 640;
+            MaxHeight = 480;
         }
 
         /// <summary>
@@ -44,7 +45,7 @@ namespace Wpf.Ui.Controls
             var panel = new DockPanel { Margin = new Thickness(16) };
             DockPanel.SetDock(close, Dock.Bottom);
             panel.Children.Add(close);
-            panel.Children.Add(new ContentControl { Content = content });
+            panel.Children.Add(new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
             Content = panel;
             if (showAsDialog)
             {

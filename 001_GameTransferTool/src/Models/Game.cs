@@ -683,6 +683,9 @@ public partial class Game : ObservableObject, IDisposable
         }
         catch (Exception exception)
         {
+            // A cancelled run, such as one whose device went away, keeps the state it was given.
+            if (_Worker.CancellationPending)
+                return;
             // The history keeps what was done, so the game can continue from there.
             ShowMsgBox(App.GetTranslation("String.TransferError", exception.Message));
             State = GameState.Paused;
