@@ -20,9 +20,9 @@ public sealed class SteamFinderTests : IDisposable
         return file;
     }
 
-    /// <summary>Writes steam/steamapps/libraryfolders.vdf listing the libraries, with paths escaped as Steam does.</summary>
+    /// <summary>Writes steam/steamapps/libraryfolders.vdf listing the libraries as Steam does: paths escaped, beside a plain value.</summary>
     private void WriteLibraries(params string[] libraries) => Write("steam/steamapps/libraryfolders.vdf",
-        "\"libraryfolders\" {" + string.Concat(libraries.Select((l, i) => $"\"{i}\" {{ \"path\" \"{Path.Combine(_Root, l).Replace(@"\", @"\\")}\" }}")) + "}");
+        "\"libraryfolders\" { \"contentstatsid\" \"-1\" " + string.Concat(libraries.Select((l, i) => $"\"{i}\" {{ \"path\" \"{Path.Combine(_Root, l).Replace(@"\", @"\\")}\" }}")) + "}");
 
     private void WriteManifest(string library, uint id, string name, ulong size) => Write($"{library}/steamapps/appmanifest_{id}.acf",
         $"\"AppState\" {{ \"appid\" \"{id}\" \"name\" \"{name}\" \"installdir\" \"{name} Dir\" \"SizeOnDisk\" \"{size}\" }}");

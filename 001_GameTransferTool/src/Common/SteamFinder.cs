@@ -21,7 +21,8 @@ public class SteamFinder : IGameFinder
         var vdf = Path.Combine(_SteamPath, "steamapps", "libraryfolders.vdf");
         if (_SteamPath == "" || !File.Exists(vdf))
             return apps;
-        foreach (var library in Read(vdf).Children)
+        // Libraries are the collections; a value such as "contentstatsid" stands beside them.
+        foreach (var library in Read(vdf).Children.Where(c => c.Value.ValueType == KVValueType.Collection))
         {
             var dir = Path.Combine((string)library["path"], "steamapps");
             if (!Directory.Exists(dir))
