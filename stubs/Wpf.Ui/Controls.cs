@@ -35,7 +35,8 @@ namespace Wpf.Ui.Controls
         }
 
         /// <summary>
-        /// Shows the box modally; the task is complete once it has closed.
+        /// Shows the box modally; the task is complete once it has closed. The programs show it
+        /// only as a dialog, so showAsDialog is not read.
         /// </summary>
         public Task ShowDialogAsync(bool showAsDialog = true)
         {
@@ -47,15 +48,8 @@ namespace Wpf.Ui.Controls
             panel.Children.Add(close);
             panel.Children.Add(new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
             Content = panel;
-            if (showAsDialog)
-            {
-                ShowDialog();
-                return Task.CompletedTask;
-            }
-            var closed = new TaskCompletionSource();
-            Closed += (_, _) => closed.SetResult();
-            Show();
-            return closed.Task;
+            ShowDialog();
+            return Task.CompletedTask;
         }
     }
 

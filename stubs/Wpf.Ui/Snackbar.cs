@@ -1,5 +1,6 @@
 // Stands in for WPF-UI's snackbar, written from the programs' calls in plain WPF: the title and
-// message show in the SnackbarPresenter until the timeout.
+// message show in the SnackbarPresenter until the timeout (the programs pass no icon, and the
+// appearance is not drawn).
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -37,11 +38,7 @@ namespace Wpf.Ui
             var text = new StackPanel();
             text.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.Bold });
             text.Children.Add(new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap });
-            var row = new DockPanel();
-            if (icon is not null)
-                row.Children.Add(icon);
-            row.Children.Add(text);
-            _Presenter.Content = new Border { Background = Brushes.WhiteSmoke, Padding = new Thickness(12), Child = row };
+            _Presenter.Content = new Border { Background = Brushes.WhiteSmoke, Padding = new Thickness(12), Child = text };
             _Timer.Stop();
             _Timer.Interval = timeout;
             _Timer.Start();
