@@ -186,6 +186,15 @@ public partial class MainWindowViewModel : ObservableObject
     [RelayCommand]
     private void SelectedDevice(SelectionChangedEventArgs e)
     {
+        // The device selected before is let go first, in the order RefreshDeviceList uses for a
+        // removed one. One that was removed is already disconnected and is skipped.
+        if (e.RemovedItems.Count > 0 && e.RemovedItems[0] is Device { WPD.IsConnected: true } previous)
+        {
+            foreach (var game in Games)
+                game.OnDisconnect();
+
+            previous.WPD.Disconnect();
+        }
         if (e.AddedItems.Count > 0)
         {
             if (e.AddedItems[0] is Device device && device.WPD != null)
