@@ -76,16 +76,16 @@ namespace GameTransferTool
             _host.Dispose();
         }
 
-        private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs exception)
+        private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
-            MessageBox title = new MessageBox
+            MessageBox messageBox = new MessageBox
             {
                 Title = "GameTransferTool - Error",
-                Content = exception.Exception.ToString(),
+                Content = e.Exception.ToString(),
             };
             // Blocks until the dialog closes. Handled is left false, so the exception still
             // follows WPF's default handling afterwards.
-            title.ShowDialogAsync(true).GetAwaiter().GetResult();
+            messageBox.ShowDialogAsync(true).GetAwaiter().GetResult();
         }
 
         public static new App Current => (App)Application.Current;

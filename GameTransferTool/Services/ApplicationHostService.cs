@@ -15,7 +15,7 @@ public class ApplicationHostService : IHostedService
     private EventWaitHandle _SingletonApp;
     private BackgroundWorker _Background;
 
-    public ApplicationHostService(IServiceProvider ServiceProvider) => _ServiceProvider = ServiceProvider;
+    public ApplicationHostService(IServiceProvider serviceProvider) => _ServiceProvider = serviceProvider;
 
     public Task StartAsync(CancellationToken cancellationToken) => HandleActivationAsync();
 
@@ -32,8 +32,8 @@ public class ApplicationHostService : IHostedService
         App.LoadTranslations();
 
         // The first instance creates this machine-wide named event. Later instances only open it.
-        _SingletonApp = new EventWaitHandle(false, EventResetMode.AutoReset, SingletonAppName, out var createNew);
-        if (!createNew)
+        _SingletonApp = new EventWaitHandle(false, EventResetMode.AutoReset, SingletonAppName, out var createdNew);
+        if (!createdNew)
         {
             // A second instance signals the running one to come to the front, then exits.
             _SingletonApp.Set();

@@ -96,17 +96,17 @@ public partial class MainWindowViewModel : ObservableObject
         // devices.
         foreach (var device in devices)
         {
-            var cache = true;
+            var isNew = true;
             for (var i = 0; i < Devices.Count; i++)
             {
                 if (Devices[i].WPD == device)
                 {
-                    cache = false;
+                    isNew = false;
                     break;
                 }
             }
 
-            if (cache)
+            if (isNew)
             {
                 try
                 {

@@ -60,20 +60,20 @@ namespace GameHubManager.ViewModels.Pages
         {
             // Used when the tool is missing or has no file version, so the check always receives a
             // version string.
-            string firmwareVersion = "0.0.0.0";
-            string pclinkPaht = Environment.ExpandEnvironmentVariables(@"%ProgramFiles%\TelveDex\PCLink\PrivoTec.PCLink.exe");
-            if (File.Exists(pclinkPaht))
+            string pclinkVersion = "0.0.0.0";
+            string pclinkPath = Environment.ExpandEnvironmentVariables(@"%ProgramFiles%\TelveDex\PCLink\PrivoTec.PCLink.exe");
+            if (File.Exists(pclinkPath))
             {
-                firmwareVersion = FileVersionInfo.GetVersionInfo(pclinkPaht).FileVersion;
+                pclinkVersion = FileVersionInfo.GetVersionInfo(pclinkPath).FileVersion;
                 // FileVersion may be null or empty.
-                if (string.IsNullOrEmpty(firmwareVersion))
+                if (string.IsNullOrEmpty(pclinkVersion))
                 {
-                    firmwareVersion = "0.0.0.0";
+                    pclinkVersion = "0.0.0.0";
                 }
             }
 
             // Check Update
-            UpdateMetadata metaData = await _updateService.CheckUpdateAsync("PCLink", firmwareVersion);
+            UpdateMetadata metaData = await _updateService.CheckUpdateAsync("PCLink", pclinkVersion);
             // When an update is found it is installed, and the tool is not started in this call.
             if (metaData.Success == true)
             {
@@ -113,7 +113,7 @@ namespace GameHubManager.ViewModels.Pages
                 {
                     StartInfo =
                     {
-                        FileName = pclinkPaht,
+                        FileName = pclinkPath,
                         UseShellExecute = true,
                          Verb = "runas",
                     },
