@@ -171,14 +171,13 @@ public partial class Game : ObservableObject, IDisposable
         // _State is set before dispatching, so the worker's pause loop sees the new value at once.
         // The bound properties below change only on the UI thread.
         _State = state;
-        var dispatcher = App.GetService<Dispatcher>();
-        if (dispatcher.CheckAccess())
+        if (_Dispatcher.CheckAccess())
         {
             SetStateInternal();
             return;
         }
         // Invoke blocks, so the icon and progress bar match the state before the setter returns.
-        dispatcher.Invoke(SetStateInternal);
+        _Dispatcher.Invoke(SetStateInternal);
 
         void SetStateInternal()
         {
@@ -415,7 +414,7 @@ public partial class Game : ObservableObject, IDisposable
             case ZipProgressEventType.Saving_AfterWriteEntry:
                 // Compression maps entries written onto 0 to 70; for example, 50 of 200 entries
                 // gives 17.5.
-                _Dispatcher.BeginInvoke(() => { ProgressValue = e.EntriesSaved / (double)(e.EntriesTotal) * 70; });
+                _Dispatcher.BeginInvoke(() => { ProgressValue = e.EntriesSaved / (double)e.EntriesTotal * 70; });
                 // Pausing never stops the worker. It blocks here, inside the synchronous save,
                 // polling every 100 ms until State leaves Paused or cancellation is requested.
                 if (State == GameState.Paused)

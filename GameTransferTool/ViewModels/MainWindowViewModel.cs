@@ -38,7 +38,7 @@ public partial class MainWindowViewModel : ObservableObject
         ApplicationTitle = App.GetTranslation("String.Title");
         _Window = window;
 
-        _ComboBox_Devices = (_Window as FrameworkElement)?.FindName("ComboBox_Devices") as ComboBox;
+        _ComboBox_Devices = _Window?.FindName("ComboBox_Devices") as ComboBox;
 
         _UsbEvent = new UsbEvent();
         _UsbEvent.AddUsbEventWatcher(null, UsbEventHandler, TimeSpan.FromMilliseconds(100));

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
 using System.Windows.Controls;
+using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GameHubManager.Models;
@@ -42,7 +43,7 @@ namespace GameHubManager.ViewModels.Pages
             {
                 Title = (string)_localizer["App.PCLink"],
                 Description = (string)_localizer["App.PCLink.Description"],
-                Background = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/GameHubManager;component/Assets/header-PCLink.png")),
+                Background = new BitmapImage(new Uri("pack://application:,,,/GameHubManager;component/Assets/header-PCLink.png")),
                 Command = OpenPCLinkCommand,
             });
 
@@ -50,7 +51,7 @@ namespace GameHubManager.ViewModels.Pages
             {
                 Title = (string)_localizer["App.GameAssistant"],
                 Description = (string)_localizer["App.GameAssistant.Description"],
-                Background = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/GameHubManager;component/Assets/header-GameTransferTool.png")),
+                Background = new BitmapImage(new Uri("pack://application:,,,/GameHubManager;component/Assets/header-GameTransferTool.png")),
                 Command = OpenGameTransferToolCommand,
             });
         }

@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using Wpf.Ui;
 
 namespace GameTransferTool.ViewModels.Pages;
@@ -15,7 +17,7 @@ public partial class TutorialViewModel : ObservableObject
         _NavigationService = navigationService;
         // Any Chinese UI culture, whatever its region, gets Tutorial2.png. Every other language
         // gets Tutorial2_en.png.
-        Tutorial2Image = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "zh" ? new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/GameTransferTool;component/Assets/Tutorial2.png")) : new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/GameTransferTool;component/Assets/Tutorial2_en.png"));
+        Tutorial2Image = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "zh" ? new BitmapImage(new Uri("pack://application:,,,/GameTransferTool;component/Assets/Tutorial2.png")) : new BitmapImage(new Uri("pack://application:,,,/GameTransferTool;component/Assets/Tutorial2_en.png"));
     }
 
     [RelayCommand]
